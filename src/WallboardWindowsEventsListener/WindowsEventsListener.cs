@@ -56,11 +56,15 @@ namespace windowsEventsListener
             myWindowsMessage = "Session ending.";
             
             //call http server        
+            try {
             using (WebClient wc = new WebClient())
             {
             byte[] response = wc.UploadValues(serverUrl, "POST", postData);
             string result = Encoding.UTF8.GetString(response);
             }            
+            } catch (WebException ex) {
+                Console.WriteLine(ex.Message);
+            }
         }
 
         public static void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)
@@ -73,10 +77,14 @@ namespace windowsEventsListener
             postData.Set("p_user_status", "3");
         
             //call http server
+            try {
             using (WebClient wc = new WebClient())
             {
                 byte[] response = wc.UploadValues(serverUrl, "POST", postData);
                 string result = Encoding.UTF8.GetString(response);
+            }
+            } catch (WebException ex) {
+                Console.WriteLine(ex.Message);
             }
             
             callBackToNode(data);

@@ -58,6 +58,9 @@ public class StartupTests : IDisposable
         Assert.Equal("POST p_user=ann&p_user_status=3&p_note=", Posted(() =>
             Startup.SystemEvents_SessionSwitch(null, new SessionSwitchEventArgs(SessionSwitchReason.SessionLock))));
         Assert.Equal("{ message = SessionLock }", sentToNode[1].ToString());
+        server.Close();
+        Startup.SystemEvents_SessionSwitch(null, new SessionSwitchEventArgs(SessionSwitchReason.SessionUnlock));
+        Assert.Equal("{ message = SessionUnlock }", sentToNode[2].ToString());
     }
 
     [Fact]
@@ -66,5 +69,7 @@ public class StartupTests : IDisposable
         Start();
         Assert.Equal("POST p_user=ann&p_user_status=1&p_note=", Posted(() =>
             Startup.SystemEvents_SessionEnding(null, new SessionEndingEventArgs(SessionEndReasons.Logoff))));
+        server.Close();
+        Startup.SystemEvents_SessionEnding(null, new SessionEndingEventArgs(SessionEndReasons.SystemShutdown));
     }
 }
