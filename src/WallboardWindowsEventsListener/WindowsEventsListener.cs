@@ -39,9 +39,9 @@ namespace windowsEventsListener
             postData = postDataDict.ToNameValueCollection(); //extension method defined above
 
             var data = new { message = "windowsEventsListener" };
-            int addResult = (int)await callBackToNode(data);
+            int nodeResult = (int)await callBackToNode(data);
 
-            return addResult;
+            return nodeResult;
         }
 
 
