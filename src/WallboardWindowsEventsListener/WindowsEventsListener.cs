@@ -59,8 +59,7 @@ namespace windowsEventsListener
             try {
             using (WebClient wc = new WebClient())
             {
-            byte[] response = wc.UploadValues(serverUrl, "POST", postData);
-            string result = Encoding.UTF8.GetString(response);
+            wc.UploadValues(serverUrl, "POST", postData);
             }            
             } catch (WebException ex) {
                 Console.WriteLine(ex.Message);
@@ -80,8 +79,7 @@ namespace windowsEventsListener
             try {
             using (WebClient wc = new WebClient())
             {
-                byte[] response = wc.UploadValues(serverUrl, "POST", postData);
-                string result = Encoding.UTF8.GetString(response);
+                wc.UploadValues(serverUrl, "POST", postData);
             }
             } catch (WebException ex) {
                 Console.WriteLine(ex.Message);
